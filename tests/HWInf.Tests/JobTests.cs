@@ -158,7 +158,7 @@ namespace HWInf.Tests
                 Assert.Equal(0, RunMain("-r", null, out _));
             }
             finally { Environment.CurrentDirectory = before; }
-            Assert.Matches(@"^hwinf_Fabrikam_Tower_7_\d{8}_\d{4}\.html$", Path.GetFileName(Directory.GetFiles(folder).Single()));
+            Assert.Matches(@"^hwinf_Fabrikam_Tower_7_" + DateTime.Now.ToString("yyyyMMdd") + @"_\d{4}\.html$", Path.GetFileName(Directory.GetFiles(folder).Single()));
 
             Assert.Equal(1, RunMain("--text", Path.Combine(folder, "missing", "t.txt"), out _));
         }
