@@ -30,10 +30,6 @@ namespace HWInf
                 TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
         }
 
-        protected override void OnDrawItem(DrawListViewItemEventArgs e)
-        {
-        }
-
         protected override void OnDrawSubItem(DrawListViewSubItemEventArgs e)
         {
             InfoRow row = e.Item.Tag as InfoRow;

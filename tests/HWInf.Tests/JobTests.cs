@@ -14,16 +14,13 @@ namespace HWInf.Tests
         public void TheWindowScansOnShownAndFillsCategoriesMachineLineAndStatus()
         {
             Use("machine.mof");
-            OnUiThread(() =>
+            InWindow(form =>
             {
-                using (MainForm form = Shown())
-                {
-                    Assert.Equal(14, Get<ListBox>(form, "_cats").Items.Count);
-                    Assert.Equal("Fabrikam Tower 7  ·  Desktop  ·  S/N FAB-0007  ·  Windows 10 Pro", Get<Label>(form, "_lblMachine").Text);
-                    Assert.StartsWith("14 categories, 154 values, read in ", Get<Label>(form, "_lblStatus").Text);
-                    Assert.Equal(7, Get<TableLayoutPanel>(form, "_tiles").ColumnCount);
-                    Assert.Contains(Get<ListBox>(form, "_log").Items.Cast<string>(), l => l.Contains("  Scan finished: 14 categories, 154 values in "));
-                }
+                Assert.Equal(14, Get<ListBox>(form, "_cats").Items.Count);
+                Assert.Equal("Fabrikam Tower 7  ·  Desktop  ·  S/N FAB-0007  ·  Windows 10 Pro", Get<Label>(form, "_lblMachine").Text);
+                Assert.StartsWith("14 categories, 154 values, read in ", Get<Label>(form, "_lblStatus").Text);
+                Assert.Equal(7, Get<TableLayoutPanel>(form, "_tiles").ColumnCount);
+                Assert.Contains(Get<ListBox>(form, "_log").Items.Cast<string>(), l => l.Contains("  Scan finished: 14 categories, 154 values in "));
             });
         }
 
@@ -31,22 +28,19 @@ namespace HWInf.Tests
         public void BrowsingShowsAGridWithItsExtraPartAndAnEmptySectionItsEmptyText()
         {
             Use("machine.mof");
-            OnUiThread(() =>
+            InWindow(form =>
             {
-                using (MainForm form = Shown())
-                {
-                    ListView list = Get<ListView>(form, "_list");
-                    Pick(form, "Memory");
-                    Assert.Equal("Slot", list.Columns[0].Text);
-                    Assert.Equal(9, list.Columns.Count);
-                    Assert.Equal(new[] { "DIMM1", "8 GB", "DDR4" }, list.Items[0].SubItems.Cast<ListViewItem.ListViewSubItem>().Take(3).Select(c => c.Text));
-                    Assert.Equal(RowKind.Header, ((InfoRow)list.Items[1].Tag).Kind);
-                    Assert.Equal("Memory totals", list.Items[1].Text);
-                    Assert.Equal("Installed RAM", list.Items[2].Text);
+                ListView list = Get<ListView>(form, "_list");
+                Pick(form, "Memory");
+                Assert.Equal("Slot", list.Columns[0].Text);
+                Assert.Equal(9, list.Columns.Count);
+                Assert.Equal(new[] { "DIMM1", "8 GB", "DDR4" }, list.Items[0].SubItems.Cast<ListViewItem.ListViewSubItem>().Take(3).Select(c => c.Text));
+                Assert.Equal(RowKind.Header, ((InfoRow)list.Items[1].Tag).Kind);
+                Assert.Equal("Memory totals", list.Items[1].Text);
+                Assert.Equal("Installed RAM", list.Items[2].Text);
 
-                    Pick(form, "Audio");
-                    Assert.Equal("No sound device reported.", list.Items.Cast<ListViewItem>().Single().Text);
-                }
+                Pick(form, "Audio");
+                Assert.Equal("No sound device reported.", list.Items.Cast<ListViewItem>().Single().Text);
             });
         }
 
@@ -56,19 +50,16 @@ namespace HWInf.Tests
             string copy = Path.Combine(Path.GetTempPath(), "hwinf-refresh.mof");
             File.Copy(Use("machine.mof"), copy, true);
             Use(copy);
-            OnUiThread(() =>
+            InWindow(form =>
             {
-                using (MainForm form = Shown())
-                {
-                    Pick(form, "Volumes");
-                    HardwareSnapshot before = Get<HardwareSnapshot>(form, "_snap");
-                    File.WriteAllText(copy, File.ReadAllText(copy).Replace("\"Data\"", "\"Archive\""));
-                    Get<Button>(form, "_btnRefresh").PerformClick();
-                    WaitFor(() => Get<HardwareSnapshot>(form, "_snap") != before);
+                Pick(form, "Volumes");
+                HardwareSnapshot before = Get<HardwareSnapshot>(form, "_snap");
+                File.WriteAllText(copy, File.ReadAllText(copy).Replace("\"Data\"", "\"Archive\""));
+                Get<Button>(form, "_btnRefresh").PerformClick();
+                WaitFor(() => Get<HardwareSnapshot>(form, "_snap") != before);
 
-                    Assert.Equal("Volumes", ((InfoSection)Get<ListBox>(form, "_cats").SelectedItem).Name);
-                    Assert.Equal("Archive", Get<ListView>(form, "_list").Items[1].SubItems[1].Text);
-                }
+                Assert.Equal("Volumes", ((InfoSection)Get<ListBox>(form, "_cats").SelectedItem).Name);
+                Assert.Equal("Archive", Get<ListView>(form, "_list").Items[1].SubItems[1].Text);
             });
         }
 
@@ -76,19 +67,16 @@ namespace HWInf.Tests
         public void FindListsMatchesByCategoryAndSaysWhenNothingMatches()
         {
             Use("machine.mof");
-            OnUiThread(() =>
+            InWindow(form =>
             {
-                using (MainForm form = Shown())
-                {
-                    ListView list = Get<ListView>(form, "_list");
-                    Get<TextBox>(form, "_find").Text = "fabrikam";
-                    Assert.Equal(new[] { "Category", "Item", "Value" }, list.Columns.Cast<ColumnHeader>().Select(c => c.Text));
-                    Assert.Equal("Summary|Manufacturer|Fabrikam", string.Join("|", list.Items[0].SubItems.Cast<ListViewItem.ListViewSubItem>().Select(c => c.Text)));
+                ListView list = Get<ListView>(form, "_list");
+                Get<TextBox>(form, "_find").Text = "fabrikam";
+                Assert.Equal(new[] { "Category", "Item", "Value" }, list.Columns.Cast<ColumnHeader>().Select(c => c.Text));
+                Assert.Equal("Summary|Manufacturer|Fabrikam", string.Join("|", list.Items[0].SubItems.Cast<ListViewItem.ListViewSubItem>().Select(c => c.Text)));
 
-                    // "Memory in use" is only a group heading: search leaves headings out.
-                    Get<TextBox>(form, "_find").Text = "Memory in use";
-                    Assert.Equal("Nothing in this machine matches \"Memory in use\".", list.Items.Cast<ListViewItem>().Single().Text);
-                }
+                // "Memory in use" is only a group heading: search leaves headings out.
+                Get<TextBox>(form, "_find").Text = "Memory in use";
+                Assert.Equal("Nothing in this machine matches \"Memory in use\".", list.Items.Cast<ListViewItem>().Single().Text);
             });
         }
 
@@ -117,17 +105,14 @@ namespace HWInf.Tests
         public void CopyPutsTheTableOnTheClipboardAsFlatLines()
         {
             Use("machine.mof");
-            OnUiThread(() =>
+            InWindow(form =>
             {
-                using (MainForm form = Shown())
-                {
-                    Pick(form, "Volumes");
-                    Get<Button>(form, "_btnCopy").PerformClick();
-                    string[] lines = Clipboard.GetText().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
-                    Assert.Equal(3, lines.Length);
-                    Assert.StartsWith("C:  |  System  |", lines[0]);
-                    Assert.EndsWith("  3 rows copied.", Get<ListBox>(form, "_log").Items.Cast<string>().Last());
-                }
+                Pick(form, "Volumes");
+                Get<Button>(form, "_btnCopy").PerformClick();
+                string[] lines = Clipboard.GetText().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+                Assert.Equal(3, lines.Length);
+                Assert.StartsWith("C:  |  System  |", lines[0]);
+                Assert.EndsWith("  3 rows copied.", Get<ListBox>(form, "_log").Items.Cast<string>().Last());
             });
         }
 

@@ -52,14 +52,16 @@ namespace HWInf.Tests
             if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
         }
 
-        /// <summary>A MainForm shown, once its scan on Shown has been applied.</summary>
-        public static MainForm Shown()
+        /// <summary>Runs a test on a MainForm shown, once its scan on Shown has been applied.</summary>
+        public static void InWindow(Action<MainForm> test) => OnUiThread(() =>
         {
-            MainForm form = new MainForm();
-            form.Show();
-            WaitFor(() => Get<HardwareSnapshot>(form, "_snap") != null);
-            return form;
-        }
+            using (MainForm form = new MainForm())
+            {
+                form.Show();
+                WaitFor(() => Get<HardwareSnapshot>(form, "_snap") != null);
+                test(form);
+            }
+        });
 
         public static void WaitFor(Func<bool> done)
         {
