@@ -58,6 +58,8 @@ namespace HWInf
             IntegralHeight = false
         };
         private readonly ToolTip _tips = new ToolTip();
+        private readonly Font _tileSmall = new Font("Segoe UI", 8f);
+        private readonly Font _tileBig = new Font("Segoe UI", 10.5f, FontStyle.Bold);
         private readonly DarkMenu _rowMenu = new DarkMenu();
         private readonly DarkMenu _logMenu = new DarkMenu();
         private ToolStripMenuItem _miCopyCell;
@@ -396,11 +398,12 @@ namespace HWInf
         private void FillTiles(HardwareSnapshot snap)
         {
             _tiles.SuspendLayout();
+            foreach (Control old in _tiles.Controls.Cast<Control>().ToArray()) old.Dispose();
             _tiles.Controls.Clear();
             _tiles.ColumnStyles.Clear();
             _tiles.ColumnCount = Math.Max(1, snap.Tiles.Count);
-            Font small = new Font("Segoe UI", 8f);
-            Font big = new Font("Segoe UI", 10.5f, FontStyle.Bold);
+            Font small = _tileSmall;
+            Font big = _tileBig;
             for (int i = 0; i < snap.Tiles.Count; i++)
             {
                 _tiles.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f / snap.Tiles.Count));

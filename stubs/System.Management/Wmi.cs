@@ -35,7 +35,7 @@ public class ManagementObjectSearcher : IDisposable
     }
 
     /// <summary>Reads the repository file afresh and answers SELECT * | columns FROM Class [WHERE Property = | &lt;&gt; value].</summary>
-    public IEnumerable<ManagementObject> Get()
+    public ManagementObjectCollection Get()
     {
         var instances = Repository.Load(out var namespaces);
         var ns = Repository.Namespace(_scope.Path);
@@ -79,7 +79,7 @@ public class ManagementObjectSearcher : IDisposable
             }
             result.Add(columns.Count == 0 ? instance : instance.Only(columns));
         }
-        return result;
+        return new ManagementObjectCollection(result);
     }
 
     public void Dispose()
@@ -105,12 +105,12 @@ public class ManagementObject : IDisposable
     public object? this[string name] => Properties.TryGetValue(name, out var value) ? value : null;
 
     /// <summary>The instances of a class, in this namespace, that share this object's DeviceId.</summary>
-    public IEnumerable<ManagementObject> GetRelated(string className)
+    public ManagementObjectCollection GetRelated(string className)
     {
         var id = this["DeviceId"];
-        return All.Where(o => o.Namespace.Equals(Namespace, StringComparison.OrdinalIgnoreCase) &&
+        return new ManagementObjectCollection(All.Where(o => o.Namespace.Equals(Namespace, StringComparison.OrdinalIgnoreCase) &&
                                      o.ClassName.Equals(className, StringComparison.OrdinalIgnoreCase) &&
-                                     id != null && Repository.Same(o["DeviceId"], id)).ToList();
+                                     id != null && Repository.Same(o["DeviceId"], id)));
     }
 
     internal ManagementObject Only(List<string> columns)
@@ -121,6 +121,18 @@ public class ManagementObject : IDisposable
             copy.Properties[column] = Properties[column];
         }
         return copy;
+    }
+
+    public void Dispose()
+    {
+    }
+}
+
+/// <summary>The objects that a query or GetRelated answers; Dispose has nothing to release here.</summary>
+public class ManagementObjectCollection : List<ManagementObject>, IDisposable
+{
+    internal ManagementObjectCollection(IEnumerable<ManagementObject> objects) : base(objects)
+    {
     }
 
     public void Dispose()

@@ -18,9 +18,9 @@ namespace HWInf.Tests
             {
                 Assert.Equal(14, Get<ListBox>(form, "_cats").Items.Count);
                 Assert.Equal("Fabrikam Tower 7  ·  Desktop  ·  S/N FAB-0007  ·  Windows 10 Pro", Get<Label>(form, "_lblMachine").Text);
-                Assert.StartsWith("14 categories, 154 values, read in ", Get<Label>(form, "_lblStatus").Text);
+                Assert.StartsWith("14 categories, 156 values, read in ", Get<Label>(form, "_lblStatus").Text);
                 Assert.Equal(7, Get<TableLayoutPanel>(form, "_tiles").ColumnCount);
-                Assert.Contains(Get<ListBox>(form, "_log").Items.Cast<string>(), l => l.Contains("  Scan finished: 14 categories, 154 values in "));
+                Assert.Contains(Get<ListBox>(form, "_log").Items.Cast<string>(), l => l.Contains("  Scan finished: 14 categories, 156 values in "));
             });
         }
 
@@ -35,9 +35,11 @@ namespace HWInf.Tests
                 Assert.Equal("Slot", list.Columns[0].Text);
                 Assert.Equal(9, list.Columns.Count);
                 Assert.Equal(new[] { "DIMM1", "8 GB", "DDR4" }, list.Items[0].SubItems.Cast<ListViewItem.ListViewSubItem>().Take(3).Select(c => c.Text));
-                Assert.Equal(RowKind.Header, ((InfoRow)list.Items[1].Tag).Kind);
-                Assert.Equal("Memory totals", list.Items[1].Text);
-                Assert.Equal("Installed RAM", list.Items[2].Text);
+                // SMBIOS codes (18 is DDR), and WMI's MemoryType (21 is DDR2) where SMBIOS says 2, unknown.
+                Assert.Equal(new[] { "DDR", "DDR2" }, new[] { list.Items[1].SubItems[2].Text, list.Items[2].SubItems[2].Text });
+                Assert.Equal(RowKind.Header, ((InfoRow)list.Items[3].Tag).Kind);
+                Assert.Equal("Memory totals", list.Items[3].Text);
+                Assert.Equal("Installed RAM", list.Items[4].Text);
 
                 Pick(form, "Audio");
                 Assert.Equal("No sound device reported.", list.Items.Cast<ListViewItem>().Single().Text);

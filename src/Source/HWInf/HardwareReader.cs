@@ -667,7 +667,8 @@ internal sealed class HardwareReader
             };
             try
             {
-                foreach (var counter in m.GetRelated("MSFT_StorageReliabilityCounter"))
+                using var counters = m.GetRelated("MSFT_StorageReliabilityCounter");
+                foreach (var counter in counters)
                 {
                     if (counter is ManagementObject c)
                     {
@@ -785,7 +786,8 @@ internal sealed class HardwareReader
         try
         {
             using var searcher = new ManagementObjectSearcher(new ManagementScope(ns), new ObjectQuery(query));
-            foreach (var obj in searcher.Get())
+            using var found = searcher.Get();
+            foreach (var obj in found)
             {
                 if (obj is ManagementObject mo)
                 {
@@ -1060,34 +1062,31 @@ internal sealed class HardwareReader
         var t = SmbiosMemory(U(m, "SMBIOSMemoryType"));
         if (t.Length == 0)
         {
-            t = SmbiosMemory(U(m, "MemoryType"));
+            t = WmiMemory(U(m, "MemoryType"));
         }
         return t.Length == 0 ? "not reported" : t;
     }
 
     private static string SmbiosMemory(uint? code) => code switch
     {
-        2 => "DRAM",
-        3 => "Synchronous DRAM",
-        4 => "Cache DRAM",
-        5 => "EDO",
-        6 => "EDRAM",
-        7 => "VRAM",
-        8 => "SRAM",
-        9 => "RAM",
-        10 => "ROM",
-        11 => "Flash",
-        12 => "EEPROM",
-        13 => "FEPROM",
-        14 => "EPROM",
-        15 => "CDRAM",
-        16 => "3DRAM",
-        17 => "SDRAM",
-        18 => "SGRAM",
-        19 => "RDRAM",
-        20 => "DDR",
-        21 => "DDR2",
-        22 => "DDR2 FB-DIMM",
+        3 => "DRAM",
+        4 => "EDRAM",
+        5 => "VRAM",
+        6 => "SRAM",
+        7 => "RAM",
+        8 => "ROM",
+        9 => "Flash",
+        10 => "EEPROM",
+        11 => "FEPROM",
+        12 => "EPROM",
+        13 => "CDRAM",
+        14 => "3DRAM",
+        15 => "SDRAM",
+        16 => "SGRAM",
+        17 => "RDRAM",
+        18 => "DDR",
+        19 => "DDR2",
+        20 => "DDR2 FB-DIMM",
         24 => "DDR3",
         25 => "FBD2",
         26 => "DDR4",
@@ -1101,6 +1100,17 @@ internal sealed class HardwareReader
         34 => "DDR5",
         35 => "LPDDR5",
         _ => "",
+    };
+
+    // Win32_PhysicalMemory.MemoryType: its own first four, then EDRAM to DDR2 FB-DIMM two above the SMBIOS codes.
+    private static string WmiMemory(uint? code) => code switch
+    {
+        2 => "DRAM",
+        3 => "Synchronous DRAM",
+        4 => "Cache DRAM",
+        5 => "EDO",
+        >= 6 and <= 22 => SmbiosMemory(code - 2),
+        _ => SmbiosMemory(code),
     };
 
     private static string FormFactor(uint? code) => code switch
