@@ -10,8 +10,8 @@ using Microsoft.Win32;
 namespace HWInf;
 
 /// <summary>
-/// Purpose: Gathers the whole picture - CIM, WMI, SMBIOS, display EDID, physical disk data - with the queries that can run independently running side by side, because sequentially they take several seconds.
-/// Conditions: Values are coerced leniently - some drivers return 32-bit numbers where the schema says 64-bit.
+/// Gathers the whole picture - CIM, WMI, SMBIOS, display EDID, physical disk data - with the queries that can run independently running side by side, because sequentially they take several seconds.
+/// Values are coerced leniently - some drivers return 32-bit numbers where the schema says 64-bit.
 /// </summary>
 internal sealed class HardwareReader
 {
@@ -647,8 +647,8 @@ internal sealed class HardwareReader
     // ---- queries ----
 
     /// <summary>
-    /// Purpose: Physical disk detail comes from Storage Spaces, where health and wear counters live.
-    /// Conditions: Win32_DiskDrive has the model and size; MSFT_PhysicalDisk adds health, media type and the smart counters.
+    /// Physical disk detail comes from Storage Spaces, where health and wear counters live.
+    /// Win32_DiskDrive has the model and size; MSFT_PhysicalDisk adds health, media type and the smart counters.
     /// </summary>
     private List<PhysicalDisk> ReadPhysicalDisks(List<string>? problems)
     {
@@ -847,14 +847,14 @@ internal sealed class HardwareReader
         catch { return null; }
     }
 
-    /// <summary>Purpose: A non-empty string property, trimmed.</summary>
+    /// <summary>A non-empty string property, trimmed.</summary>
     private static string? S(ManagementObject? mo, string name)
     {
         var text = P(mo, name)?.ToString()?.Trim();
         return string.IsNullOrEmpty(text) ? null : text;
     }
 
-    /// <summary>Purpose: A numeric property. Conditions: Works whether the driver returned 32-bit or 64-bit.</summary>
+    /// <summary>A numeric property. Works whether the driver returned 32-bit or 64-bit.</summary>
     private static uint? U(ManagementObject? mo, string name)
     {
         var v = P(mo, name);
@@ -1287,7 +1287,7 @@ internal sealed class HardwareReader
         _ => "not reported",
     };
 
-    /// <summary>Purpose: Says what a Device Manager error code means. Conditions: Any other code keeps its number.</summary>
+    /// <summary>Says what a Device Manager error code means. Any other code keeps its number.</summary>
     private static string CmError(uint? code)
     {
         return code switch
@@ -1434,7 +1434,7 @@ internal sealed class HardwareReader
         return ram is null or 0 ? "not reported" : Bytes(ram);
     }
 
-    /// <summary>Purpose: Reads the adapter's own memory figure from the display class key, where the full 64-bit value lives.</summary>
+    /// <summary>Reads the adapter's own memory figure from the display class key, where the full 64-bit value lives.</summary>
     private static ulong? GpuMemoryFromRegistry(string? adapterName)
     {
         if (adapterName == null)
@@ -1519,7 +1519,7 @@ internal sealed class HardwareReader
         };
     }
 
-    /// <summary>Purpose: Turns the three-letter EDID vendor code into a company name. Conditions: An unknown code is shown as-is.</summary>
+    /// <summary>Turns the three-letter EDID vendor code into a company name. An unknown code is shown as-is.</summary>
     private static string EdidVendor(string? code)
     {
         return code switch

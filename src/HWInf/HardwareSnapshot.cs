@@ -6,7 +6,7 @@ using System.Linq;
 namespace HWInf;
 
 /// <summary>
-/// Purpose: One scan of the machine - the sections, the summary tiles and the queries that failed.
+/// One scan of the machine - the sections, the summary tiles and the queries that failed.
 /// </summary>
 internal sealed class HardwareSnapshot
 {
@@ -23,7 +23,7 @@ internal sealed class HardwareSnapshot
     public TimeSpan Duration { get; set; }
     public DateTime Taken { get; } = DateTime.Now;
 
-    /// <summary>Purpose: Vendor and model as one title. Conditions: The computer name when the reader found neither.</summary>
+    /// <summary>Vendor and model as one title. The computer name when the reader found neither.</summary>
     public string MachineTitle
     {
         get
@@ -33,7 +33,7 @@ internal sealed class HardwareSnapshot
         }
     }
 
-    /// <summary>Purpose: The machine title made safe for a file name, words joined by '_'.</summary>
+    /// <summary>The machine title made safe for a file name, words joined by '_'.</summary>
     public string FileStem
         => string.Join("_", MachineTitle.Split(Path.GetInvalidFileNameChars().Concat(new[] { ' ' }).ToArray(), StringSplitOptions.RemoveEmptyEntries));
 }

@@ -3,7 +3,7 @@ using System.Linq;
 namespace HWInf;
 
 /// <summary>
-/// Purpose: One row of a section: a name/value pair, a grid row or a group heading.
+/// One row of a section: a name/value pair, a grid row or a group heading.
 /// </summary>
 internal sealed class InfoRow
 {
@@ -12,13 +12,13 @@ internal sealed class InfoRow
     public RowKind Kind { get; set; }
     public string[] Values { get; private set; } = new string[0];
 
-    /// <summary>Purpose: The used percentage of a volume, for the report's bars.</summary>
+    /// <summary>The used percentage of a volume, for the report's bars.</summary>
     public double? Metric { get; set; }
 
-    /// <summary>Purpose: A cell's text. Conditions: "" past the last cell.</summary>
+    /// <summary>A cell's text. "" past the last cell.</summary>
     public string Cell(int i) => i >= 0 && i < Values.Length ? Values[i] : "";
 
-    /// <summary>Purpose: The row as one line of text, grid cells joined as the text dump joins the column names.</summary>
+    /// <summary>The row as one line of text, grid cells joined as the text dump joins the column names.</summary>
     public string Flat()
     {
         if (Kind == RowKind.Header)
@@ -34,6 +34,6 @@ internal sealed class InfoRow
 
     public static InfoRow Cells(params string?[] values) => new() { Values = values.Select(Reported).ToArray() };
 
-    /// <summary>Purpose: A value the reader could not find (null or blank) reads "not reported".</summary>
+    /// <summary>A value the reader could not find (null or blank) reads "not reported".</summary>
     internal static string Reported(string? value) => string.IsNullOrWhiteSpace(value) ? "not reported" : value!;
 }

@@ -4,7 +4,7 @@ using System.Linq;
 namespace HWInf;
 
 /// <summary>
-/// Purpose: One category of the inventory: name/value pairs under group headings, or a grid with its own columns.
+/// One category of the inventory: name/value pairs under group headings, or a grid with its own columns.
 /// </summary>
 internal sealed class InfoSection
 {
@@ -15,10 +15,10 @@ internal sealed class InfoSection
     public string Empty { get; set; } = "Nothing reported.";
     public List<InfoRow> Rows { get; } = new();
 
-    /// <summary>Purpose: A second part shown under its own heading, or null.</summary>
+    /// <summary>A second part shown under its own heading, or null.</summary>
     public InfoSection? Extra { get; set; }
 
-    /// <summary>Purpose: The value rows, group headings left out.</summary>
+    /// <summary>The value rows, group headings left out.</summary>
     public int Count => Rows.Count(r => r.Kind != RowKind.Header);
 
     public void Add(string name, string? value) => Rows.Add(InfoRow.Kv(name, InfoRow.Reported(value)));

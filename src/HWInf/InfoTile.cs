@@ -1,7 +1,7 @@
 namespace HWInf;
 
 /// <summary>
-/// Purpose: One summary tile: a short label over its value.
+/// One summary tile: a short label over its value.
 /// </summary>
 internal sealed class InfoTile
 {
