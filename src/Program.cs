@@ -54,7 +54,7 @@ namespace HWInf
 
                 if (html)
                 {
-                    ReportBuilder.MainFormVersion = MainForm.VersionText;
+                    ReportBuilder.AppVersion = MainForm.VersionText;
                     ReportBuilder.AppCopyright = "(C) SOLTAVEX.NET";
                     // UTF-8 without BOM: the file says so in its meta tag.
                     File.WriteAllText(path, ReportBuilder.Build(snapshot),

@@ -16,7 +16,7 @@ namespace HWInf
         public const string AppSite = "soltavex.net";
 
         // The Program class sets these for the report's footer.
-        public static string MainFormVersion = "v.1.0.0";
+        public static string AppVersion = "v.1.0.0";
         public static string AppCopyright = "(C) SOLTAVEX.NET";
 
         public static string Build(HardwareSnapshot d)
@@ -197,7 +197,7 @@ namespace HWInf
 
         static void AppendFooter(StringBuilder sb, HardwareSnapshot d)
         {
-            sb.Append("<footer class=\"foot\"><span>HWInf ").Append(Esc(MainFormVersion))
+            sb.Append("<footer class=\"foot\"><span>HWInf ").Append(Esc(AppVersion))
               .Append("</span><span>Generated ")
               .Append(d.Taken.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture))
               .Append("</span><span><a href=\"https://").Append(AppSite).Append("\">")

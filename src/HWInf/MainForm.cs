@@ -437,7 +437,7 @@ namespace HWInf
                 if (dlg.ShowDialog(this) != DialogResult.OK) return;
                 try
                 {
-                    ReportBuilder.MainFormVersion = VersionText;
+                    ReportBuilder.AppVersion = VersionText;
                     ReportBuilder.AppCopyright = Copyright;
                     File.WriteAllText(dlg.FileName, ReportBuilder.Build(_snap), new System.Text.UTF8Encoding(false));
                     AddLog("Report written: " + dlg.FileName);
