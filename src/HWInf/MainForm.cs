@@ -402,19 +402,17 @@ namespace HWInf
             _tiles.Controls.Clear();
             _tiles.ColumnStyles.Clear();
             _tiles.ColumnCount = Math.Max(1, snap.Tiles.Count);
-            Font small = _tileSmall;
-            Font big = _tileBig;
             for (int i = 0; i < snap.Tiles.Count; i++)
             {
                 _tiles.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f / snap.Tiles.Count));
                 _tiles.Controls.Add(new Label
                 {
-                    Text = snap.Tiles[i].Label, Font = small, ForeColor = Dark.Muted,
+                    Text = snap.Tiles[i].Label, Font = _tileSmall, ForeColor = Dark.Muted,
                     Dock = DockStyle.Fill, Margin = new Padding(0)
                 }, i, 0);
                 Label v = new Label
                 {
-                    Text = snap.Tiles[i].Value, Font = big, ForeColor = Dark.Ink,
+                    Text = snap.Tiles[i].Value, Font = _tileBig, ForeColor = Dark.Ink,
                     Dock = DockStyle.Fill, Margin = new Padding(0, 0, 12, 0), AutoEllipsis = true
                 };
                 _tips.SetToolTip(v, snap.Tiles[i].Value);
